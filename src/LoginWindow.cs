@@ -249,7 +249,7 @@ namespace PDPSToolkit
                 {
                     var env = await CoreWebView2Environment.CreateAsync(
                         browserExecutableFolder: null,
-                        userDataFolder: null,
+                        userDataFolder: WebView2DataDir,
                         options: null);
                     await wv.EnsureCoreWebView2Async(env);
                     // 扫码页可能请求权限（如摄像头）—— 默认会被拒绝，这里自动放行
@@ -668,7 +668,7 @@ namespace PDPSToolkit
         private const string WebChromeScript =
             "(function(){" +
             "  function post(m){ try{ window.chrome.webview.postMessage(JSON.stringify(m)); }catch(e){} }" +
-            "  function chrome(){ return; }" +
+            "  function chrome(){" +
             "    if(!document.body || document.getElementById('__hostClose')) return;" +
             "    var host=document.querySelector('.card')||document.body;" +
             "    try{ if(host!==document.body) host.style.position='relative'; }catch(e){}" +
@@ -680,16 +680,6 @@ namespace PDPSToolkit
             "    b.onmouseleave=function(){ b.style.background='#F4F6F9'; b.style.color='#8892a0'; };" +
             "    b.onclick=function(){ post({type:'host-close'}); };" +
             "    host.appendChild(b);" +
-            "  }" +
-            "    if(!document.body || document.getElementById('__hostClose')) return;" +
-            "    var b=document.createElement('div'); b.id='__hostClose'; b.textContent='✕'; b.title='关闭';" +
-            "    b.style.cssText='position:fixed;top:8px;right:10px;width:26px;height:26px;line-height:24px;text-align:center;" +
-            "      border-radius:13px;cursor:pointer;color:#8892a0;font-size:14px;background:rgba(255,255,255,.9);" +
-            "      border:1px solid #E4E9F0;z-index:2147483647;font-family:Microsoft YaHei,sans-serif;user-select:none;';" +
-            "    b.onmouseenter=function(){ b.style.background='#FFECEC'; b.style.color='#E5484D'; };" +
-            "    b.onmouseleave=function(){ b.style.background='rgba(255,255,255,.9)'; b.style.color='#8892a0'; };" +
-            "    b.onclick=function(){ post({type:'host-close'}); };" +
-            "    document.body.appendChild(b);" +
             "  }" +
             "  document.addEventListener('keydown', function(ev){ if(ev.key==='Escape') post({type:'host-close'}); });" +
             "  document.addEventListener('mousedown', function(ev){" +
