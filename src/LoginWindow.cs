@@ -602,6 +602,7 @@ namespace PDPSToolkit
             txtOkName.Text        = name;
             txtOkSub.Text         = "已登录，正在返回…";
             txtFoot.Text          = "订阅将跟随该微信账号，换设备登录即可恢复";
+            UpdateCloseOverlay();
         }
 
         private void ShowError(string msg)
@@ -616,6 +617,7 @@ namespace PDPSToolkit
             pnlErr.Visibility     = Visibility.Visible;
             txtErr.Text           = msg ?? "未知错误";
             txtFoot.Text          = "如反复失败，请检查网络或联系客服";
+            UpdateCloseOverlay();
         }
 
         private async void btnRetry_Click(object sender, RoutedEventArgs e)
