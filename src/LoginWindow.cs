@@ -37,8 +37,8 @@ namespace PDPSToolkit
         /// </summary>
         private bool   _busy;
         /// <summary>
-        /// Set by ShowError and FinishAsync and cleared only by Retry. While it is true, poll ticks
-        /// stop the timer and FinishAsync returns at once.
+        /// Set by ShowError, FinishAsync and Closed and cleared only by Retry. While it is true, poll
+        /// ticks stop the timer and FinishAsync returns at once.
         /// </summary>
         private bool   _stopped;
         private bool   _wvReady;
@@ -109,8 +109,9 @@ namespace PDPSToolkit
             LoadAppIcon();
 
             Loaded += async (s, e) => await StartAsync();
-            // Stops the timer so ticks do not keep firing after the window is gone.
-            Closed += (s, e) => StopPoll();
+            // Ends the session and stops the timer, so a StartPoll still pending at close stops at
+            // its first tick instead of polling after the window is gone.
+            Closed += (s, e) => { _stopped = true; StopPoll(); };
         }
 
         /// <summary>
