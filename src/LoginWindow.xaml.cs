@@ -371,8 +371,8 @@ namespace PDPSToolkit
                     {
                         // DragMove throws unless the left button is still down. The button may
                         // already be released when the queued call runs, hence the inner catch.
-                        Dispatcher.BeginInvoke((Action)(() => { try { DragMove(); } catch { } }),
-                                               System.Windows.Threading.DispatcherPriority.Input);
+                        Dispatcher.BeginInvoke(() => { try { DragMove(); } catch { } },
+                                               DispatcherPriority.Input);
                     }
                     catch { }
                     return;
